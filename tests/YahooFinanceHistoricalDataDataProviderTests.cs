@@ -25,10 +25,11 @@ namespace DataProviders.Tests
 
         private static readonly string Week = Feed(Quote("2014-03-07", "105", "52.5"), Quote("2014-03-06", "100", "50"), Quote("2014-03-05", "90", "45"), Quote("2014-03-03", "80", "40"));
 
-        private static void Window(string start, string end)
+        // Closes the shared window on one day, so that results don't depend on earlier tests.
+        private static void Window(string date)
         {
-            YahooFinanceHistoricalDataDataProvider.StartDate = DateTime.Parse(start, CultureInfo.InvariantCulture);
-            YahooFinanceHistoricalDataDataProvider.EndDate = DateTime.Parse(end, CultureInfo.InvariantCulture);
+            YahooFinanceHistoricalDataDataProvider.StartDate = DateTime.Parse(date, CultureInfo.InvariantCulture);
+            YahooFinanceHistoricalDataDataProvider.EndDate = YahooFinanceHistoricalDataDataProvider.StartDate;
         }
 
         // Does what a host does: key, URL, download into the key's file, read it on the same keys.
@@ -57,7 +58,7 @@ namespace DataProviders.Tests
         [Fact]
         public void QuoteOnDateReadsDayAndPreviousTradeDay()
         {
-            Window("2014-03-20", "2014-03-20");
+            Window("2014-03-20");
             var keys = new List<string> { "MSFT", "2014-03-07" };
             var values = Values();
             string url;
@@ -79,7 +80,7 @@ namespace DataProviders.Tests
         [Fact]
         public void OtherDatesAreRewrittenAsText()
         {
-            Window("2014-03-20", "2014-03-20");
+            Window("2014-03-20");
             var keys = new List<string> { "MSFT", "41705" };
             var values = Values();
             string url;
@@ -99,7 +100,7 @@ namespace DataProviders.Tests
         [InlineData("0")]
         public void WithoutDateReadsNewestQuote(string date)
         {
-            Window("2014-03-20", "2014-03-20");
+            Window("2014-03-20");
             var keys = date == null ? new List<string> { "MSFT" } : new List<string> { "MSFT", date };
             var values = Values();
             string url;
@@ -117,7 +118,7 @@ namespace DataProviders.Tests
         [InlineData("2014-03-12", -10)] // after the range, not past EndDate
         public void DateTheFileCannotAnswer(string date, int expected)
         {
-            Window("2014-03-20", "2014-03-20");
+            Window("2014-03-20");
             string url;
             Assert.Equal(expected, Request(new List<string> { "MSFT", date }, Week, Values(), out url));
         }
@@ -147,7 +148,7 @@ namespace DataProviders.Tests
         [Fact]
         public void WindowIsSharedAcrossRequestsAndTickers()
         {
-            Window("2014-03-07", "2014-03-07");
+            Window("2014-03-07");
             provider.GetDataKey(new List<string> { "MSFT", "2014-03-12" });
             provider.GetDataKey(new List<string> { "MSFT" });
             var keys = new List<string> { "IBM", "2014-03-03" };
@@ -160,7 +161,7 @@ namespace DataProviders.Tests
         [Fact]
         public void NoChangeFromCloseThatDoesNotParseOrPreviousCloseOfZero()
         {
-            Window("2014-03-20", "2014-03-20");
+            Window("2014-03-20");
             var values = Values();
             string url;
             string feed = Feed(Quote("2014-03-07", "n/a", "52.5"), Quote("2014-03-06", "100", "0"));
