@@ -20,7 +20,7 @@ namespace DataProviders.Tests
 
         private static string Quote(string date, string close, string adjClose)
         {
-            return "<quote Symbol=\"MSFT\"><Date>" + date + "</Date><Open>99</Open><High>110</High><Low>98</Low><Close>" + close + "</Close><Volume>1000</Volume><Adj_Close>" + adjClose + "</Adj_Close></quote>";
+            return "<quote Symbol=\"MSFT\"><Date>" + date + "</Date><Open>99</Open><High>110</High><Low>98</Low><Close>" + close + "</Close><Volume>3000000000</Volume><Adj_Close>" + adjClose + "</Adj_Close></quote>";
         }
 
         private static readonly string Week = Feed(Quote("2014-03-07", "105", "52.5"), Quote("2014-03-06", "100", "50"), Quote("2014-03-05", "90", "45"), Quote("2014-03-03", "80", "40"));
@@ -67,7 +67,8 @@ namespace DataProviders.Tests
             Assert.Contains("symbol%20%3D%20%22MSFT%22%20and%20startDate%20%3D%20%222014-03-03%22%20and%20endDate%20%3D%20%222014-03-20%22", url);
             Assert.Equal(new DateTime(2014, 3, 7), values["Date"]);
             Assert.Equal(105.0, values["Close"]);
-            Assert.Equal(1000, values["Volume"]);
+            Assert.Equal(3000000000L, values["Volume"]);
+            Assert.Equal(3000000000L, values["PrevVolume"]);
             Assert.Equal(52.5, values["AdjClose"]);
             Assert.Equal(new DateTime(2014, 3, 6), values["PrevDate"]);
             Assert.Equal(100.0, values["PrevClose"]);

@@ -346,7 +346,7 @@ namespace RenlaLix
                         }
                         else if (StringType.StrCmp(value2, "Integer", false) == 0)
                         {
-                            tmp = XmlConvert.ToInt32(value);
+                            tmp = XmlConvert.ToInt64(value);
                         }
                         else if (StringType.StrCmp(value2, "Double", false) == 0)
                         {
