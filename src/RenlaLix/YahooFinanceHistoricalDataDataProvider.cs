@@ -13,7 +13,7 @@ namespace RenlaLix
     /// EndDate and StartDate are static and shared, so every request widens one download window for
     /// all tickers.
     /// </summary>
-    public class YahooFinanceHistoricalDataDataProvider : RenlaLix.IDataProvider
+    public class YahooFinanceHistoricalDataDataProvider : IDataProvider
     {
         /// <summary>
         /// Steps back to the previous weekday only: Monday gives Friday, Sunday gives Friday,
@@ -101,29 +101,29 @@ namespace RenlaLix
                     }
                     else
                     {
-                        date = RenlaLix.YahooFinanceHistoricalDataDataProvider.GetLastTradeDate(DateAndTime.Now.AddDays(-1.0));
+                        date = GetLastTradeDate(DateAndTime.Now.AddDays(-1.0));
                     }
                     keys[1] = date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                 }
             }
             else
             {
-                date = RenlaLix.YahooFinanceHistoricalDataDataProvider.GetLastTradeDate(DateAndTime.Now);
+                date = GetLastTradeDate(DateAndTime.Now);
             }
             // EndDate only moves later, and only for requests that carry a date.
-            if (DateTime.Compare(RenlaLix.YahooFinanceHistoricalDataDataProvider.EndDate, date) < 0)
+            if (DateTime.Compare(EndDate, date) < 0)
             {
                 if (keys.Count > 1)
                 {
-                    RenlaLix.YahooFinanceHistoricalDataDataProvider.EndDate = date;
+                    EndDate = date;
                 }
             }
             // StartDate reaches at least four days before the requested date, so the previous
             // trade day is still in the file across a weekend, e.g. a Monday request starts on the
             // Thursday before.
-            if (DateTime.Compare(RenlaLix.YahooFinanceHistoricalDataDataProvider.StartDate, date.AddDays(-4.0)) > 0)
+            if (DateTime.Compare(StartDate, date.AddDays(-4.0)) > 0)
             {
-                RenlaLix.YahooFinanceHistoricalDataDataProvider.StartDate = date.AddDays(-4.0);
+                StartDate = date.AddDays(-4.0);
             }
             return keys[0] + ".xml";
         }
@@ -214,7 +214,7 @@ namespace RenlaLix
             // Backs up to the "<" that opens the <quote> element holding the matched <Date>.
             index = (xml.Substring(0, index)).LastIndexOf('<');
             string quote = xml.Substring(index, checked(xml.IndexOf("</quote>", index, StringComparison.Ordinal) - index + "</quote>".Length));
-            RenlaLix.YahooFinanceHistoricalDataDataProvider.GetValues(quote, values);
+            GetValues(quote, values);
             // Because the order is newest first, the next <quote> is the previous trade day. The
             // oldest date in the file has no previous quote and returns -10.
             index = xml.IndexOf("<quote ", checked(index + 1), StringComparison.Ordinal);
@@ -223,7 +223,7 @@ namespace RenlaLix
                 return -10;
             }
             quote = xml.Substring(index, checked(xml.IndexOf("</quote>", index, StringComparison.Ordinal) - index + "</quote>".Length));
-            RenlaLix.YahooFinanceHistoricalDataDataProvider.GetValues(quote, prevValues);
+            GetValues(quote, prevValues);
             return 0;
         }
 
@@ -250,7 +250,7 @@ namespace RenlaLix
             {
                 // Case-insensitive, to match the name lookups in ColumnTypes and PrevColumns.
                 IDictionary<string, object> prevValues = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-                int num = RenlaLix.YahooFinanceHistoricalDataDataProvider.ParseYqlData(keys, values, fileName, prevValues);
+                int num = ParseYqlData(keys, values, fileName, prevValues);
                 if (num != 0)
                 {
                     return num;
@@ -487,8 +487,8 @@ namespace RenlaLix
             PrevColumns.Add("Date", "PrevDate");
             // Both dates start at the trade day before yesterday. GetDataKey then widens them as
             // requests arrive.
-            RenlaLix.YahooFinanceHistoricalDataDataProvider.EndDate = RenlaLix.YahooFinanceHistoricalDataDataProvider.GetLastTradeDate(DateAndTime.Now.AddDays(-1.0));
-            RenlaLix.YahooFinanceHistoricalDataDataProvider.StartDate = RenlaLix.YahooFinanceHistoricalDataDataProvider.GetLastTradeDate(DateAndTime.Now.AddDays(-1.0));
+            EndDate = GetLastTradeDate(DateAndTime.Now.AddDays(-1.0));
+            StartDate = GetLastTradeDate(DateAndTime.Now.AddDays(-1.0));
         }
 
         private static Dictionary<string, string> ColumnTypes;
