@@ -80,8 +80,6 @@ namespace RenlaLix
         {
             double oaDate;
             DateTime date;
-            date = DateTime.Now;
-            oaDate = 0.0;
             if (((keys == null) || (keys.Count == 0)) || (string.IsNullOrEmpty(keys[0]) == true))
             {
                 return null;
@@ -136,32 +134,23 @@ namespace RenlaLix
         {
             string urlFormat;
             string endDate;
-            string url;
-            DateTime dateTime = StartDate;
-            string startDate = dateTime.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            string startDate = StartDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             if (((keys == null) || (keys.Count == 0)) || (string.IsNullOrEmpty(keys[0]) == true))
             {
                 return null;
             }
             if (((keys.Count != 1) && (string.IsNullOrEmpty(keys[1]) == false)) && (StringType.StrCmp(keys[1], "0", false) != 0))
             {
-                dateTime = EndDate;
-                endDate = dateTime.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+                endDate = EndDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             }
             else
             {
-                dateTime = GetLastTradeDate(DateAndTime.Now);
-                endDate = dateTime.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+                endDate = GetLastTradeDate(DateAndTime.Now).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             }
             // The ticker is placed inside double quotes in the query, so quotes are stripped from
             // it and the rest is escaped.
             urlFormat = "http://query.yahooapis.com/v1/public/yql?q=select%20*%20from%20yahoo.finance.historicaldata%20where%20symbol%20%3D%20%22{0}%22%20and%20startDate%20%3D%20%22{1}%22%20and%20endDate%20%3D%20%22{2}%22&env=store%3A%2F%2Fdatatables.org%2Falltableswithkeys";
-            url = string.Format(CultureInfo.InvariantCulture, urlFormat, new object[] {
-            Uri.EscapeDataString(keys[0].Replace("\"", "")),
-            startDate,
-            endDate
-        });
-            return url;
+            return string.Format(CultureInfo.InvariantCulture, urlFormat, Uri.EscapeDataString(keys[0].Replace("\"", "")), startDate, endDate);
         }
 
         /// <summary>
@@ -179,11 +168,11 @@ namespace RenlaLix
             // Without a date, the newest quote in the file is used.
             if (((keys.Count == 1) || (string.IsNullOrEmpty(keys[1]) == true)) || (StringType.StrCmp(keys[1], "0", false) == 0))
             {
-                dateTag = string.Format(CultureInfo.InvariantCulture, "<Date>{0}</Date>", new object[] { GetEndDateFromXML(xml) });
+                dateTag = string.Format(CultureInfo.InvariantCulture, "<Date>{0}</Date>", GetEndDateFromXML(xml));
             }
             else
             {
-                dateTag = string.Format(CultureInfo.InvariantCulture, "<Date>{0}</Date>", new object[] { keys[1] });
+                dateTag = string.Format(CultureInfo.InvariantCulture, "<Date>{0}</Date>", keys[1]);
             }
             index = xml.IndexOf(dateTag, StringComparison.Ordinal);
             // The date is not in the file. If the date lies before the file's range, or after the
@@ -197,15 +186,15 @@ namespace RenlaLix
                 {
                     return -1;
                 }
-                if (StringType.StrCmp(Conversions.ToString(keys[1]), startDate, false) < 0)
+                if (StringType.StrCmp(keys[1], startDate, false) < 0)
                 {
                     return -10;
                 }
-                if (StringType.StrCmp(Conversions.ToString(keys[1]), endDate, false) <= 0)
+                if (StringType.StrCmp(keys[1], endDate, false) <= 0)
                 {
                     return -1;
                 }
-                if (StringType.StrCmp(Conversions.ToString(keys[1]), EndDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), false) > 0)
+                if (StringType.StrCmp(keys[1], EndDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), false) > 0)
                 {
                     return -1;
                 }
@@ -245,7 +234,6 @@ namespace RenlaLix
             {
                 return -1;
             }
-            int Result;
             try
             {
                 // Case-insensitive, to match the name lookups in ColumnTypes and PrevColumns.
@@ -289,7 +277,7 @@ namespace RenlaLix
                         values["AdjChangeInPercent"] = (Conversions.ToDouble(values["AdjClose"]) / Conversions.ToDouble(values["PrevAdjClose"])) - 1.0;
                     }
                 }
-                Result = 0;
+                return 0;
             }
             catch (FileNotFoundException ex)
             {
@@ -321,7 +309,6 @@ namespace RenlaLix
                 ProjectData.ClearProjectError();
                 return -1;
             }
-            return Result;
         }
 
         /// <summary>
@@ -339,37 +326,35 @@ namespace RenlaLix
                 {
                     if (value != null)
                     {
-                        string value2 = type;
-                        if (StringType.StrCmp(value2, "String", false) == 0)
+                        if (StringType.StrCmp(type, "String", false) == 0)
                         {
                             tmp = value;
                         }
-                        else if (StringType.StrCmp(value2, "Integer", false) == 0)
+                        else if (StringType.StrCmp(type, "Integer", false) == 0)
                         {
                             tmp = XmlConvert.ToInt64(value);
                         }
-                        else if (StringType.StrCmp(value2, "Double", false) == 0)
+                        else if (StringType.StrCmp(type, "Double", false) == 0)
                         {
                             tmp = XmlConvert.ToDouble(value);
                         }
-                        else if (StringType.StrCmp(value2, "Percent", false) == 0)
+                        else if (StringType.StrCmp(type, "Percent", false) == 0)
                         {
                             // "12.5%" becomes 0.125.
                             tmp = XmlConvert.ToDouble(value.Replace("%", "")) / 100.0;
                         }
-                        else if (StringType.StrCmp(value2, "DateTime", false) == 0)
+                        else if (StringType.StrCmp(type, "DateTime", false) == 0)
                         {
                             tmp = XmlConvert.ToDateTime(value, "M/d/yyyy");
                         }
-                        else if (StringType.StrCmp(value2, "DateTimeSQL", false) == 0)
+                        else if (StringType.StrCmp(type, "DateTimeSQL", false) == 0)
                         {
                             tmp = XmlConvert.ToDateTime(value, "yyyy-MM-dd");
                         }
-                        else if (StringType.StrCmp(value2, "TimeSpan", false) == 0)
+                        else if (StringType.StrCmp(type, "TimeSpan", false) == 0)
                         {
-                            DateTime t = DateTime.MinValue;
                             // Keeps only the time of day, on DateTime.MinValue's date.
-                            tmp = t.Date.Add(XmlConvert.ToDateTime(value, "h:mmtt").TimeOfDay);
+                            tmp = DateTime.MinValue.Add(XmlConvert.ToDateTime(value, "h:mmtt").TimeOfDay);
                         }
                         else
                         {
