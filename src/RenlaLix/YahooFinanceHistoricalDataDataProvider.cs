@@ -238,10 +238,10 @@ namespace RenlaLix
             {
                 // Case-insensitive, to match the name lookups in ColumnTypes and PrevColumns.
                 IDictionary<string, object> prevValues = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-                int num = ParseYqlData(keys, values, fileName, prevValues);
-                if (num != 0)
+                int result = ParseYqlData(keys, values, fileName, prevValues);
+                if (result != 0)
                 {
-                    return num;
+                    return result;
                 }
                 if (values.Count > 0)
                 {
